@@ -30,7 +30,6 @@ static class Program
         }
 
         Logger.Init();
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

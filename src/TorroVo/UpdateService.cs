@@ -278,7 +278,7 @@ public sealed class Updater
             // Content-Length, for example 8193 bytes read means too large.
             var buffer = new byte[MaxSignatureBytes + 1];
             int total = 0, n;
-            await using (var src = await resp.Content.ReadAsStreamAsync(ct))
+            using (var src = await resp.Content.ReadAsStreamAsync(ct))
             {
                 // Stops once the buffer is full, so at most MaxSignatureBytes + 1 bytes are ever
                 // read.
@@ -374,8 +374,8 @@ public sealed class Updater
         // cannot be computed.
         var total = resp.Content.Headers.ContentLength ?? (expectedSize > 0 ? expectedSize : -1);
 
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using FileStream dst = new(destPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true);
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using FileStream dst = new(destPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true);
 
         var buffer = new byte[1 << 20];
         long read = 0;
@@ -410,7 +410,7 @@ public sealed class Updater
 
     private static async Task<string> Sha256HexAsync(string path, CancellationToken ct)
     {
-        await using FileStream fs = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
+        using FileStream fs = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
         using var sha = SHA256.Create();
         var hash = await sha.ComputeHashAsync(fs, ct);
         var sb = new StringBuilder(hash.Length * 2);

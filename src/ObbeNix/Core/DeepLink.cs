@@ -9,7 +9,7 @@ namespace ObbeNix.Core;
 /// <summary>
 /// Oyun kartından gelen <c>meldatix://</c> deep link'lerini ayrıştırır ve
 /// zaten açık olan UYGULAMAMIZA ulaştırır (named pipe — tek örnek korunur).
-/// Yalnızca Windows (CurrentUserOnly pipe + AllowSetForegroundWindow).
+/// Yalnızca Windows (kullanıcıya özel pipe adı + AllowSetForegroundWindow).
 /// </summary>
 public static class DeepLink
 {
@@ -106,7 +106,7 @@ public static class DeepLink
         try
         {
             using var c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out,
-                PipeOptions.CurrentUserOnly);
+                PipeOptions.None);
             c.Connect(timeoutMs);
             var bytes = Encoding.ASCII.GetBytes(message + "\n");
             c.Write(bytes, 0, bytes.Length);
