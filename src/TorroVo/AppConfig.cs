@@ -9,7 +9,7 @@ namespace TorroVo;
 /// </summary>
 public static class AppConfig
 {
-    public static string UpdateBaseUrl { get; set; } = "https://guard.meldatix.example/";
+    public static string UpdateBaseUrl { get; set; } = Environment.GetEnvironmentVariable("MELDATIX_UPDATE_URL") ?? "https://guard.meldatix.example/";
 
     public const string AppName = "MeldaTix";
 
@@ -24,7 +24,7 @@ public static class AppConfig
 
     public static TimeSpan HttpTimeout => TimeSpan.FromMinutes(10);
 
-    public static string ManifestPublicKeyPem { get; set; } =
+    public static string ManifestPublicKeyPem { get; set; } = Environment.GetEnvironmentVariable("MELDATIX_MANIFEST_KEY") ??
         "-----BEGIN PUBLIC KEY-----\n" +
         "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAmQKfBjO4KCBEXMIobFyS\n" +
         "Wrmv3lEMQtybmsizRwlP0Y5AWQtldrEJIxkrjjMwz89GZ27HNBHhF3NYEx9zTuAB\n" +
