@@ -21,7 +21,7 @@ namespace TorroVo.Tests;
 /// </summary>
 sealed class TestUpdateServer : IDisposable
 {
-    public static readonly RSA Key = new RSACryptoServiceProvider(2048);
+    private static readonly RSA Key = new RSACryptoServiceProvider(2048);
     private static readonly string BuiltInUrl = AppConfig.UpdateBaseUrl, BuiltInPem = AppConfig.ManifestPublicKeyPem;
 
     private readonly HttpListener _listener = new();
