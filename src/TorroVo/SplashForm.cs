@@ -45,7 +45,7 @@ public sealed class SplashForm : Form
 
             var link = DeepLink.FromArgs(Environment.GetCommandLineArgs());
             Logger.Info($"Başlatılıyor: {result.AppExePath} {link.ToCanonical()}");
-            Process.Start(new ProcessStartInfo(result.AppExePath, link.IsValid ? link.ToCanonical() : "")
+            Process.Start(new ProcessStartInfo(result.AppExePath, link.ToCanonical())
             {
                 UseShellExecute = false,
                 WorkingDirectory = AppConfig.InstallDir,
