@@ -17,9 +17,10 @@ rm -rf "$out" && mkdir -p "$out"
 dotnet build "$here/../MeldaTix" -c Release -o "$work/app" -nologo -v q -p:Version="$version" >&2
 (cd "$work/app" && python3 -m zipfile -c "$out/app.zip" *)
 
+sha() { sha256sum "$out/$1" | cut -d' ' -f1; }
+size() { stat -c %s "$out/$1"; }
 package() { # file version
-  printf '{ "Url": "%s", "Sha256": "%s", "Size": %s, "Version": "%s" }' \
-    "$1" "$(sha256sum "$out/$1" | cut -d' ' -f1)" "$(stat -c %s "$out/$1")" "$2"
+  printf '{ "Url": "%s", "Sha256": "%s", "Size": %s, "Version": "%s" }' "$1" "$(sha "$1")" "$(size "$1")" "$2"
 }
 
 if [ "$mode" = split ]; then
@@ -29,7 +30,7 @@ if [ "$mode" = split ]; then
     "$(package app.zip "$version")" "$(package runtime.zip 1)" > "$out/manifest.json"
 elif [ "$mode" = legacy ]; then
   printf '{ "Version": "%s", "Notes": "stand-in %s", "PayloadUrl": "app.zip", "PayloadSha256": "%s", "PayloadSize": %s }\n' \
-    "$version" "$mode" "$(sha256sum "$out/app.zip" | cut -d' ' -f1)" "$(stat -c %s "$out/app.zip")" > "$out/manifest.json"
+    "$version" "$mode" "$(sha app.zip)" "$(size app.zip)" > "$out/manifest.json"
 else
   echo "mode must be legacy or split" >&2; exit 2
 fi

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -103,6 +102,5 @@ sealed class TestUpdateServer : IDisposable
         _listener.Close();
         AppConfig.UpdateBaseUrl = BuiltInUrl;
         AppConfig.ManifestPublicKeyPem = BuiltInPem;
-        AppConfig.RequireSignature = true;
     }
 }
