@@ -43,9 +43,9 @@ public sealed class SplashForm : Form
             });
             var result = await new Updater(progress).RunAsync();
 
-            var link = DeepLink.FromArgs(Environment.GetCommandLineArgs());
-            Logger.Info($"Başlatılıyor: {result.AppExePath} {link.ToCanonical()}");
-            Process.Start(new ProcessStartInfo(result.AppExePath, link.ToCanonical())
+            var link = DeepLink.FromArgs(Environment.GetCommandLineArgs()).ToCanonical();
+            Logger.Info($"Başlatılıyor: {result.AppExePath} {link}");
+            Process.Start(new ProcessStartInfo(result.AppExePath, link)
             {
                 UseShellExecute = false,
                 WorkingDirectory = AppConfig.InstallDir,
