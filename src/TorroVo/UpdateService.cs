@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -184,7 +185,7 @@ public sealed class Updater
         // SHA-256 manifestte yoksa bütünlük kanıtlanamaz; sessizce kabul ETME.
         if (expected == "")
         {
-            throw new SecurityException_Custom(tmpName + " icin manifestte SHA-256 yok; paket dogrulanamaz.");
+            throw new SecurityException(tmpName + " icin manifestte SHA-256 yok; paket dogrulanamaz.");
         }
 
         var hash = await Sha256HexAsync(zipPath, ct);
@@ -203,7 +204,7 @@ public sealed class Updater
 
             if (!hash.Equals(expected, StringComparison.OrdinalIgnoreCase))
             {
-                throw new SecurityException_Custom(
+                throw new SecurityException(
                     $"{tmpName} SHA-256 uyuşmuyor. Beklenen={expected} Gerçek={hash}. " +
                     "Sunucudaki dosya manifest ile eşleşmiyor (yükleme eksik ya da önbellek bayat olabilir).");
             }
@@ -319,7 +320,7 @@ public sealed class Updater
         {
             if (AppConfig.RequireSignature)
             {
-                throw new SecurityException_Custom(
+                throw new SecurityException(
                     "İmza zorunlu ancak doğrulama için gömülü public key yok (yapı hatası). Güncelleme reddedildi.");
             }
             Logger.Warn("Public key gömülü değil → imza doğrulaması atlandı (geliştirme modu).");
@@ -332,14 +333,14 @@ public sealed class Updater
         // one.
         if (fetch.Status == SignatureFetchStatus.TooLarge)
         {
-            throw new SecurityException_Custom($"Manifest imza dosyası makul boyutu aşıyor (>{MaxSignatureBytes} bayt); imza kabul edilmedi.");
+            throw new SecurityException($"Manifest imza dosyası makul boyutu aşıyor (>{MaxSignatureBytes} bayt); imza kabul edilmedi.");
         }
 
         if (fetch.Status == SignatureFetchStatus.Absent)
         {
             if (AppConfig.RequireSignature)
             {
-                throw new SecurityException_Custom("Manifest imzası (.sig) sunucuda bulunamadı, ancak imza zorunlu.");
+                throw new SecurityException("Manifest imzası (.sig) sunucuda bulunamadı, ancak imza zorunlu.");
             }
             Logger.Warn(".sig yok, imza doğrulaması atlandı.");
             return;
@@ -347,7 +348,7 @@ public sealed class Updater
 
         byte[] signature;
         try { signature = Convert.FromBase64String(fetch.Content!); }
-        catch (FormatException) { throw new SecurityException_Custom("Manifest imzası base64 olarak çözülemedi."); }
+        catch (FormatException) { throw new SecurityException("Manifest imzası base64 olarak çözülemedi."); }
 
         using (var rsa = RSA.Create())
         {
@@ -356,7 +357,7 @@ public sealed class Updater
             // including whitespace, breaks the signature.
             var ok = rsa.VerifyData(manifestBytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             if (!ok)
-                throw new SecurityException_Custom("Manifest imzası GEÇERSİZ. Güncelleme reddedildi (sahte/değiştirilmiş olabilir).");
+                throw new SecurityException("Manifest imzası GEÇERSİZ. Güncelleme reddedildi (sahte/değiştirilmiş olabilir).");
             Logger.Info("Manifest imzası doğrulandı.");
         }
     }
@@ -570,7 +571,7 @@ public sealed class Updater
             var outPath = Path.GetFullPath(Path.Combine(destDir, entry.FullName));
             if (!outPath.StartsWith(fullDest, StringComparison.OrdinalIgnoreCase))
             {
-                throw new SecurityException_Custom("Zip Slip engellendi: " + entry.FullName);
+                throw new SecurityException("Zip Slip engellendi: " + entry.FullName);
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);
@@ -578,8 +579,6 @@ public sealed class Updater
         }
     }
 }
-
-public sealed class SecurityException_Custom : Exception { public SecurityException_Custom(string message) : base(message) { } }
 
 /// <summary>Sürüm karşılaştırma + yerel kurulum dosyaları.</summary>
 public static class VersionInfo

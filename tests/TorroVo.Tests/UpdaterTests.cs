@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Xunit;
@@ -98,7 +99,7 @@ public sealed class UpdaterTests : IDisposable
         if (fault == "no signature") _server.Files.TryRemove("/manifest.json.sig", out _);
 
         var ex = await Assert.ThrowsAnyAsync<Exception>(RunAsync);
-        Assert.IsType(fault == "no version" ? typeof(InvalidDataException) : typeof(SecurityException_Custom), ex);
+        Assert.IsType(fault == "no version" ? typeof(InvalidDataException) : typeof(SecurityException), ex);
         Assert.False(File.Exists(Path.Combine(AppConfig.InstallDir, "MeldaTix.exe")));
     }
 
@@ -117,7 +118,7 @@ public sealed class UpdaterTests : IDisposable
         if (retryServesTheRightZip)
             Assert.Equal("v1", File.ReadAllText((await RunAsync()).AppExePath));
         else
-            await Assert.ThrowsAsync<SecurityException_Custom>(RunAsync);
+            await Assert.ThrowsAsync<SecurityException>(RunAsync);
         Assert.Equal(new[] { "/payload.zip", "/payload.zip?cb=" + sha }, _server.Requests.Where(r => r.StartsWith("/payload")).ToArray());
     }
 
@@ -128,7 +129,7 @@ public sealed class UpdaterTests : IDisposable
         await RunAsync();
 
         _server.PublishLegacy("2.0.0", TestUpdateServer.Zip(("MeldaTix.exe", "v2"), ("../escaped.txt", "x")));
-        await Assert.ThrowsAsync<SecurityException_Custom>(RunAsync);
+        await Assert.ThrowsAsync<SecurityException>(RunAsync);
         Assert.Equal("v1", Installed("MeldaTix.exe"));
         Assert.Equal("1.0.0", Installed("version.txt"));
         Assert.False(File.Exists(Path.Combine(AppConfig.InstallDir, "..", "escaped.txt")));
