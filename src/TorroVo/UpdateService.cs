@@ -68,7 +68,7 @@ public sealed class Updater
     {
         Directory.CreateDirectory(AppConfig.InstallDir);
         Report("Güncellemeler denetleniyor…");
-        var manifestBytes = await DownloadBytesAsync(Url("manifest.json"), ct);
+        var manifestBytes = await DownloadBytesAsync(Url(AppConfig.ManifestFileName), ct);
         await VerifyManifestSignatureAsync(manifestBytes, ct);
         var manifest = JsonSerializer.Deserialize<UpdateManifest>(manifestBytes)
                        ?? throw new InvalidDataException("manifest.json çözümlenemedi.");
@@ -327,7 +327,7 @@ public sealed class Updater
             return;
         }
 
-        var fetch = await FetchManifestSignatureAsync(Url("manifest.json.sig"), ct);
+        var fetch = await FetchManifestSignatureAsync(Url(AppConfig.ManifestSignatureFileName), ct);
 
         // An oversized signature is refused even when signatures are optional, unlike a missing
         // one.
