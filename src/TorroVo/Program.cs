@@ -16,8 +16,8 @@ static class Program
         _mutex = new Mutex(true, @"Global\TorroVoMutex", out createdNew);
         if (!createdNew)
         {
-            var armed = DeepLink.FromArgs(args);
-            if (armed.IsValid) DeepLink.SendToRunning(armed.ToCanonical(), timeoutMs: 3000);
+            var target = DeepLink.FromArgs(args);
+            if (target.IsValid) DeepLink.SendToRunning(target.ToCanonical(), timeoutMs: 3000);
             return; // çift örnek engeli
         }
 
